@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml;
 using CustomQuickChats.Core;
 using CustomQuickChats.WinUI.Views;
 using CustomQuickChats.Utilities;
-using CustomQuickChats.Windows;
 using WinRT.Interop;
 using WinUiDispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
