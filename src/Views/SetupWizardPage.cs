@@ -313,7 +313,7 @@ public sealed class SetupWizardPage : Page
         return banner;
     }
 
-    private static StackPanel CreateCompactBindRowsPanel(params UIElement[] rows)
+    internal static StackPanel CreateCompactBindRowsPanel(params UIElement[] rows)
     {
         var panel = new StackPanel
         {
@@ -623,7 +623,7 @@ public sealed class SetupWizardPage : Page
         return BindingRow(label, listenButton, clearButton, field, cycleToggle, compactVerticalSpacing: true);
     }
 
-    private static ToggleSwitch CreateCycleToggleSwitch(bool isOn, Action<bool> setter)
+    internal static ToggleSwitch CreateCycleToggleSwitch(bool isOn, Action<bool> setter)
     {
         var toggle = new ToggleSwitch
         {
@@ -828,7 +828,7 @@ public sealed class SetupWizardPage : Page
         };
     }
 
-    private ComboBox CreateActivationCombo(Func<int> getter, Action<int> setter)
+    internal static ComboBox CreateActivationCombo(Func<int> getter, Action<int> setter)
     {
         var combo = new ComboBox
         {
@@ -856,7 +856,7 @@ public sealed class SetupWizardPage : Page
         return combo;
     }
 
-    private ComboBox CreateClickCountCombo(Func<int> getter, Action<int> setter)
+    internal static ComboBox CreateClickCountCombo(Func<int> getter, Action<int> setter)
     {
         var combo = new ComboBox
         {
@@ -1335,7 +1335,7 @@ public sealed class SetupWizardPage : Page
         }
     }
 
-    private static TextBox CreateBindingField(string text)
+    internal static TextBox CreateBindingField(string text)
     {
         var field = new TextBox
         {
@@ -1351,7 +1351,7 @@ public sealed class SetupWizardPage : Page
         return field;
     }
 
-    private static Button CreateListenButton() =>
+    internal static Button CreateListenButton() =>
         new()
         {
             Content = "Listen",
@@ -1359,7 +1359,7 @@ public sealed class SetupWizardPage : Page
             MinHeight = BindingControlHeight
         };
 
-    private static Button CreateClearButton() =>
+    internal static Button CreateClearButton() =>
         new()
         {
             Content = "Clear",
@@ -1367,7 +1367,7 @@ public sealed class SetupWizardPage : Page
             MinHeight = BindingControlHeight
         };
 
-    private static Grid BindingRow(
+    internal static Grid BindingRow(
         string label,
         Button listen,
         Button clear,
