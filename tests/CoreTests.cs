@@ -185,12 +185,20 @@ public sealed class CoreTests : IClassFixture<ServiceStubFixture>, IDisposable
     }
 
     [Theory]
-    [InlineData(null, true)]
-    [InlineData("999.0.0", false)]
-    public async Task StartOffersAnUpdateUnlessThatVersionWasSkipped(string? skipped, bool expectPrompt)
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public async Task StartOffersAnUpdateUnlessThatVersionWasSkipped(bool skip, bool expectPrompt)
     {
         _stub.WriteReleases(("999.0.0", "stable"));
-        var coordinator = CreateCoordinator(s => s.SkippedUpdateVersion = skipped, _stub.BaseUrl);
+        var coordinator = CreateCoordinator(baseUrl: _stub.BaseUrl);
+        if (skip)
+        {
+            // As the update prompt's "Not Now" does it.
+            var settings = coordinator.SettingsService.LoadOrCreate();
+            coordinator.AppUpdateService.MarkUpdateSkipped(settings, "999.0.0");
+            coordinator.SettingsService.Save(settings);
+            coordinator.ReloadSettings(showToast: false);
+        }
 
         await coordinator.Start();
 

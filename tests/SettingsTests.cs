@@ -125,35 +125,37 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public void Editor_LoadFromApplyTo_RoundTripsAndNormalizesBlankKeys()
     {
-        var editor = new ControlsKeybindsSettingsEditor();
-        editor.LoadFrom(new AppSettings());
-        editor.SecondaryMenu = new ControllerBindingState { ButtonNumber = 9 };
-        editor.PresetNext = new ControllerBindingState { ButtonNumber = 12 };
-        editor.ControllerPresetPreviousClickCount = 3;
-        editor.DpadLeftButtonNumber = 2;
-        editor.PresetCycleHotkey = "Ctrl+Shift+P";
-        editor.TeamChatKey = "  ";
-        editor.EnablePartyChatType = false;
-        editor.GameSessionCounterCommitHotkey = "Space";
+        // Every int, string and controller binding distinct, so a value copied under the wrong name shows.
+        var source = new AppSettings();
+        var next = 20;
+        var properties = typeof(AppSettings).GetProperties()
+            .Where(p => p.PropertyType == typeof(int) || p.PropertyType == typeof(string) || p.PropertyType == typeof(ControllerBindingState))
+            .ToList();
+        foreach (var property in properties)
+        {
+            property.SetValue(source, property.PropertyType == typeof(int) ? next++
+                : property.PropertyType == typeof(string) ? $"Key{next++}"
+                : new ControllerBindingState { ButtonNumber = next++ });
+        }
 
+        source.TeamChatKey = "  ";
+        var editor = new ControlsKeybindsSettingsEditor();
+        editor.LoadFrom(source);
         var settings = new AppSettings();
         editor.ApplyTo(settings);
-        var copy = new ControlsKeybindsSettingsEditor();
-        copy.LoadFrom(settings);
 
-        Assert.Equal(9, copy.SecondaryMenu.ButtonNumber);
-        Assert.Equal(12, copy.PresetNext.ButtonNumber);
-        Assert.Equal(3, copy.ControllerPresetPreviousClickCount);
-        Assert.Equal(2, copy.DpadLeftButtonNumber);
-        Assert.Equal("Ctrl+Shift+P", copy.PresetCycleHotkey);
-        Assert.Equal("None", copy.TeamChatKey);
-        Assert.False(copy.EnablePartyChatType);
-        Assert.Equal("Space", copy.GameSessionCounterCommitHotkey);
-        Assert.Equal("RB", ControlsKeybindsSettingsEditor.FormatControllerBinding(copy.SecondaryMenu));
+        string Value(AppSettings s, System.Reflection.PropertyInfo p) => System.Text.Json.JsonSerializer.Serialize(p.GetValue(s));
+        var defaults = new AppSettings();
+        var copied = properties.Where(p => p.Name != nameof(AppSettings.TeamChatKey) && Value(settings, p) == Value(source, p)).ToList();
+        Assert.Equal(36, copied.Count);
+        Assert.All(properties.Except(copied).Where(p => p.Name != nameof(AppSettings.TeamChatKey)),
+            p => Assert.Equal(Value(defaults, p), Value(settings, p)));
+        Assert.Equal("None", settings.TeamChatKey);
+
+        Assert.Equal("RB", ControlsKeybindsSettingsEditor.FormatControllerBinding(new ControllerBindingState { ButtonNumber = 9 }));
         Assert.Equal("None", ControlsKeybindsSettingsEditor.FormatDpadControllerBinding(-1, "Up"));
-
         editor.SecondaryMenu.ButtonNumber = 4;
-        Assert.Equal(9, settings.ControllerSecondaryMenu.ButtonNumber);
+        Assert.NotEqual(4, settings.ControllerSecondaryMenu.ButtonNumber);
     }
 
     [Fact]

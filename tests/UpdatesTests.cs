@@ -84,16 +84,6 @@ public sealed class UpdatesTests : IClassFixture<ServiceStubFixture>
         Assert.Empty(Directory.GetFiles(Path.GetTempPath(), $"*{release.Version}*"));
     }
 
-    [Fact]
-    public void MarkUpdateSkippedRecordsTheVersion()
-    {
-        var settings = _stub.CreateSettings();
-
-        CreateService("1.4.0").MarkUpdateSkipped(settings, "1.5.0");
-
-        Assert.Equal("1.5.0", settings.SkippedUpdateVersion);
-    }
-
     private sealed class ListProgress : IProgress<int>
     {
         public List<int> Values { get; } = [];

@@ -124,7 +124,6 @@ public sealed class UpdatesStatusPage : Page
             footer = WinUiPageHelper.BuildFooter(
                 _revertButton,
                 _closeButton);
-            WinUiPageLayoutGuard.VerifyFooterButtons(this, revertText, "Close");
         }
         else
         {
@@ -139,6 +138,11 @@ public sealed class UpdatesStatusPage : Page
             applySystemBackdrop: false,
             applyThemeBackground: true,
             scrollBody: false);
+
+        if (_revertButton != null)
+        {
+            WinUiPageLayoutGuard.VerifyFooterButtons(this, (string)_revertButton.Content, "Close");
+        }
     }
 
     private async Task RevertToStableAsync()
