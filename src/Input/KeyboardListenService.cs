@@ -37,11 +37,15 @@ public sealed class KeyboardListenService : IDisposable
     private bool IsListening => _hook != IntPtr.Zero;
 
     /// <summary>
-    /// Starts listening; a listen already running is cancelled first.
+    /// Starts listening; a listen already running is replaced (its callbacks are dropped: the caller has already
+    /// moved its field on to the new listen).
     /// </summary>
     public void BeginListen(Action<string> onCaptured, Action onCancelled)
     {
-        Cancel();
+        if (IsListening)
+        {
+            Stop();
+        }
 
         _dispatcher = DispatcherQueue.GetForCurrentThread();
         _onCaptured = onCaptured;
