@@ -60,13 +60,19 @@ public sealed class LicenseApiClient
     public async Task<LicenseApiResult> StartTrialAsync(CancellationToken cancellationToken = default)
     {
         var (result, reply) = await SendAsync("trial", null, cancellationToken).ConfigureAwait(false);
-        if (result.Ok)
+        if (!result.Ok)
         {
-            var state = _stateService.Load();
-            state.TrialExpiresUtc = reply?.TrialExpiresUtc ?? DateTime.UtcNow.AddDays(14);
-            _stateService.Save(state);
+            return result;
         }
 
+        if (reply?.TrialExpiresUtc is not { } trialExpiresUtc)
+        {
+            return new LicenseApiResult(false, "The license service gave no trial end date.");
+        }
+
+        var state = _stateService.Load();
+        state.TrialExpiresUtc = trialExpiresUtc;
+        _stateService.Save(state);
         return result;
     }
 
@@ -85,9 +91,10 @@ public sealed class LicenseApiClient
             {
             }
 
+            var ok = response.IsSuccessStatusCode && reply is not null;
             var message = reply?.Message ?? reply?.Error
-                ?? (response.IsSuccessStatusCode ? "Done." : $"The license service refused the request ({(int)response.StatusCode}).");
-            return (new LicenseApiResult(response.IsSuccessStatusCode, message), reply);
+                ?? (ok ? "Done." : $"The license service refused the request ({(int)response.StatusCode}).");
+            return (new LicenseApiResult(ok, message), reply);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

@@ -50,7 +50,7 @@ app.MapPost("/support/tickets", (Ticket ticket) =>
         : !categories.Contains(ticket.Category) ? "Choose a known category."
         : string.IsNullOrWhiteSpace(ticket.Subject) || ticket.Subject.Length > 200 ? "The subject must be 1 to 200 characters."
         : string.IsNullOrWhiteSpace(ticket.Message) || ticket.Message.Length > 10000 ? "The message must be 1 to 10000 characters."
-        : ticket.AttachmentText?.Length > 1_000_000 ? "The attachment is larger than 1 MB."
+        : ticket.AttachmentText?.Length > 1_500_000 ? "The attachment is larger than 1.5 MB."
         : null;
     if (error is not null)
     {
