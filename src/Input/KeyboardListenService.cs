@@ -37,8 +37,8 @@ public sealed class KeyboardListenService : IDisposable
     private bool IsListening => _hook != IntPtr.Zero;
 
     /// <summary>
-    /// Starts listening; a listen already running is replaced (its callbacks are dropped: the caller has already
-    /// moved its field on to the new listen).
+    /// Starts listening; a listen already running is replaced and its callbacks are dropped (callers cancel it
+    /// first when its field must be restored).
     /// </summary>
     public void BeginListen(Action<string> onCaptured, Action onCancelled)
     {

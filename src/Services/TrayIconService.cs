@@ -24,9 +24,9 @@ public sealed class TrayIconService : IDisposable
         _tray?.ApplyMenuState(state);
     }
 
-    public void ShowBalloon(string title, string message)
+    public void ShowBalloon(string title, string message, AppBalloonIcon icon = AppBalloonIcon.Info)
     {
-        _tray?.ShowBalloon(title, message);
+        _tray?.ShowBalloon(title, message, icon);
     }
 
     public void Dispose()

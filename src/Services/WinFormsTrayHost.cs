@@ -92,9 +92,15 @@ public sealed class WinFormsTrayHost : IDisposable
         _notifyIcon.Text = text.Length > 127 ? text[..127] : text;
     }
 
-    public void ShowBalloon(string title, string message)
+    public void ShowBalloon(string title, string message, AppBalloonIcon icon)
     {
-        _notifyIcon?.ShowBalloonTip(3000, title, message, ToolTipIcon.Info);
+        var tipIcon = icon switch
+        {
+            AppBalloonIcon.Warning => ToolTipIcon.Warning,
+            AppBalloonIcon.Error => ToolTipIcon.Error,
+            _ => ToolTipIcon.Info
+        };
+        _notifyIcon?.ShowBalloonTip(3000, title, message, tipIcon);
     }
 
     public void Dispose()

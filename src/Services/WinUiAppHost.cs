@@ -70,7 +70,7 @@ public sealed class WinUiAppHost : IAppUiHost
     {
         Dispatch(() =>
         {
-            App.Tray.ShowBalloon(title, message);
+            App.Tray.ShowBalloon(title, message, icon);
         });
     }
 

@@ -272,8 +272,8 @@ public sealed class BackupRestorePage : Page
 
         _detailsBlock.Text =
             $"File: {info.Name}{Environment.NewLine}" +
-            $"Modified: {info.LastWriteTime:yyyy-MM-dd HH:mm:ss}{Environment.NewLine}" +
-            $"Size: {info.Length:N0} bytes{Environment.NewLine}{Environment.NewLine}" +
+            $"Modified: {item.Modified}{Environment.NewLine}" +
+            $"Size: {item.Size}{Environment.NewLine}{Environment.NewLine}" +
             $"Path:{Environment.NewLine}{info.FullName}";
 
         ScheduleHeightRefit();

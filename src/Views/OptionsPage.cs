@@ -43,14 +43,21 @@ public sealed class OptionsPage : Page, IConfirmClosePage
 
     public bool HasUnsavedChanges => _hasUnsavedChanges && IsDifferentFromLoaded();
 
-    public Task<bool> ConfirmDiscardUnsavedChangesAsync()
+    public async Task<bool> ConfirmDiscardUnsavedChangesAsync()
     {
         if (!HasUnsavedChanges)
         {
-            return Task.FromResult(true);
+            return true;
         }
 
-        return WinUiPageHelper.ConfirmDiscardUnsavedChangesAsync(XamlRoot, "options changes");
+        var discard = await WinUiPageHelper.ConfirmDiscardUnsavedChangesAsync(XamlRoot, "options changes");
+        if (discard)
+        {
+            // Drop the theme preview: the saved theme stays in force.
+            WinUiThemeService.Apply(_settingsService.LoadOrCreate().UseDarkTheme);
+        }
+
+        return discard;
     }
 
     private void BuildUi()

@@ -997,7 +997,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
         ApplyPresetOrderFromItems();
         MarkUnsaved();
         _presetListView.SelectedItem = item;
-        SelectPreset(item, loadPreset: false);
+        SelectPreset(item);
     }
 
     private PresetListItem? GetSelectedPresetItem()
@@ -1617,6 +1617,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
             return;
         }
 
+        CommitEditorGridToActivePresetInMemory();
         var preset = _presetService.CreatePreset(name, _presetClipboard.Preset.Messages);
         preset.Enabled = _presetClipboard.Preset.Enabled;
 
@@ -1637,6 +1638,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
         _activePresetId = preset.Id;
         RefreshPresetList(preset.Id);
         LoadSelectedPreset();
+        CaptureLoadedPresetOrderSnapshot();
     }
 
     private async Task RenameSelectedPresetAsync()
@@ -1976,6 +1978,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
             }
         }
 
+        CommitEditorGridToActivePresetInMemory();
         var preset = _presetService.CreatePreset(name, messages);
         _presetLibrary.Presets.Add(preset);
         _presetService.Save(_presetLibrary);
@@ -1984,6 +1987,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
         InsertPresetListItem(preset, select: true);
         ApplyActivePresetToRuntime(preset, messages);
         BindEditorToPreset(preset.Id);
+        CaptureLoadedPresetOrderSnapshot();
     }
 
     private async Task SaveAsNewPresetAsync()
@@ -2019,6 +2023,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
         InsertPresetListItem(preset, select: true);
         ApplyActivePresetToRuntime(preset, messages);
         BindEditorToPreset(preset.Id);
+        CaptureLoadedPresetOrderSnapshot();
 
         await WinUiPageHelper.ShowMessageAsync(
             XamlRoot,
@@ -2068,6 +2073,8 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
         {
             LoadSelectedPreset();
         }
+
+        CaptureLoadedPresetOrderSnapshot();
     }
 
     private async Task ResetAllAsync()

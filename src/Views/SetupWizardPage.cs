@@ -130,6 +130,8 @@ public sealed class SetupWizardPage : Page
         _progressLabel = WinUiPageHelper.Caption("Step 1 of 1");
         _stepTitleLabel = WinUiPageHelper.SectionTitle("Welcome");
         _statusLabel = WinUiPageHelper.Caption(string.Empty);
+        _statusLabel.RegisterPropertyChangedCallback(TextBlock.TextProperty, (_, _) =>
+            _statusLabel.Visibility = string.IsNullOrEmpty(_statusLabel.Text) ? Visibility.Collapsed : Visibility.Visible);
 
         var body = new StackPanel { Spacing = 10 };
         body.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -404,7 +406,11 @@ public sealed class SetupWizardPage : Page
 
         if (delta > 0)
         {
-            SaveBindings();
+            if (!SaveBindings())
+            {
+                return;
+            }
+
             if (_currentStepIndex >= activeSteps.Count - 1)
             {
                 RequestClose?.Invoke(this, EventArgs.Empty);
@@ -423,11 +429,11 @@ public sealed class SetupWizardPage : Page
 
     private bool ShouldPersistWizardChanges => _request?.PreviewMode != true;
 
-    private void SaveBindings()
+    private bool SaveBindings()
     {
         if (!ShouldPersistWizardChanges)
         {
-            return;
+            return true;
         }
 
         try
@@ -438,10 +444,12 @@ public sealed class SetupWizardPage : Page
             _settingsService.Save(settings);
             _coordinator.ReloadSettings(restartInput: false);
             _statusLabel.Text = "Settings saved.";
+            return true;
         }
         catch (Exception exception)
         {
             _statusLabel.Text = $"Could not save settings: {exception.Message}";
+            return false;
         }
     }
 
@@ -1204,7 +1212,7 @@ public sealed class SetupWizardPage : Page
 
     private void BeginKeyboardListen(TextBox field, Func<string> getter, Action<string> setter, string label)
     {
-        ClearActiveListening(exceptKeyboard: true);
+        ClearActiveListening();
         _listeningField = field;
         _listeningOriginal = getter();
         _listeningApply = setter;

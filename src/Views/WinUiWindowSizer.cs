@@ -475,6 +475,9 @@ internal static class WinUiWindowSizer
         if (AppWindow.GetFromWindowId(windowId)?.Presenter is OverlappedPresenter presenter)
         {
             presenter.IsResizable = true;
+            var scale = (window.Content as FrameworkElement)?.XamlRoot?.RasterizationScale ?? 1.0;
+            presenter.PreferredMinimumWidth = (int)Math.Round(minWidth * scale);
+            presenter.PreferredMinimumHeight = (int)Math.Round(minHeight * scale);
         }
     }
 
