@@ -1212,7 +1212,8 @@ public sealed class SetupWizardPage : Page
 
     private void BeginKeyboardListen(TextBox field, Func<string> getter, Action<string> setter, string label)
     {
-        ClearActiveListening();
+        ClearActiveListening(exceptKeyboard: true);
+        _keyboardListen.Cancel();
         _listeningField = field;
         _listeningOriginal = getter();
         _listeningApply = setter;
