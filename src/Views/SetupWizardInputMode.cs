@@ -1,0 +1,8 @@
+namespace CustomQuickChats.WinUI.Views;
+
+internal enum SetupWizardInputMode
+{
+    Keyboard,
+    Controller,
+    Both
+}
