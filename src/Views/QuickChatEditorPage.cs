@@ -302,7 +302,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
 
         foreach (var row in _rows)
         {
-            var isLastFlatChatRow =
+            var isLastPrimaryMenuRow =
                 string.Equals(row.LayerKey, "Normal", StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(row.CategoryKey, DirectionKeys[^1], StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(row.DirectionKey, DirectionKeys[^1], StringComparison.OrdinalIgnoreCase);
@@ -338,7 +338,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
             var messageRow = CreateMessageGridRow(row.Menu, row.CategoryKey, row.DirectionKey, messageBox, isHeaderRow: false);
             _messageListPanel.Children.Add(messageRow);
 
-            if (isLastFlatChatRow)
+            if (isLastPrimaryMenuRow)
             {
                 _messageListPanel.Children.Add(CreateMenuSectionSpacerRow());
             }

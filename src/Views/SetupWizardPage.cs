@@ -42,7 +42,7 @@ public sealed class SetupWizardPage : Page
     private TextBox? _listeningField;
     private string? _listeningOriginal;
     private Action<string>? _listeningApply;
-    private string? _controllerListenApply;
+    private string? _controllerListenToken;
     private TextBox? _listeningControllerField;
     private string? _dpadListeningDirection;
     private TextBox? _dpadListeningField;
@@ -582,9 +582,9 @@ public sealed class SetupWizardPage : Page
         tip.Margin = new Thickness(0, 6, 0, 0);
         var hint = WinUiPageHelper.Caption(GetChatKeyListenInstructionText());
         hint.Margin = new Thickness(0, 6, 0, 0);
-        var tip2 = CreateInlineHintBanner("Tip: Leave a chat key blank (None) when a chat window is already open — for example, in the post-game lobby.");
+        var blankKeyTip = CreateInlineHintBanner("Tip: Leave a chat key blank (None) when a chat window is already open — for example, in the post-game lobby.");
 
-        tip2.Margin = new Thickness(0, 4, 0, 14);
+        blankKeyTip.Margin = new Thickness(0, 4, 0, 14);
         var card = WrapSettingsCard(CreateCompactBindRowsPanel(
             BuildChatKeyRow(
                 "Public chat key",
@@ -606,7 +606,7 @@ public sealed class SetupWizardPage : Page
                 v => _editor.EnablePartyChatType = v)));
         card.Margin = new Thickness(0, 4, 0, 0);
 
-        return [tip, hint, card, tip2];
+        return [tip, hint, card, blankKeyTip];
     }
 
     private UIElement BuildChatKeyRow(
@@ -1124,7 +1124,7 @@ public sealed class SetupWizardPage : Page
         {
             ClearActiveListening(exceptControllerShortcut: true);
             _controllerCapture.CaptureBaseline();
-            _controllerListenApply = token;
+            _controllerListenToken = token;
             _listeningControllerField = field;
             field.Text = "Listening...";
             _statusLabel.Text = $"Listening for {label}... press a controller button.";
@@ -1243,7 +1243,7 @@ public sealed class SetupWizardPage : Page
             return;
         }
 
-        if (_controllerListenApply is null || !_controllerCapture.TryDetect(out var binding))
+        if (_controllerListenToken is null || !_controllerCapture.TryDetect(out var binding))
         {
             return;
         }
@@ -1271,7 +1271,7 @@ public sealed class SetupWizardPage : Page
 
     private void ApplyControllerListen(ControllerBindingState binding)
     {
-        switch (_controllerListenApply)
+        switch (_controllerListenToken)
         {
             case "SecondaryMenu":
                 _editor.SecondaryMenu = binding;
@@ -1298,7 +1298,7 @@ public sealed class SetupWizardPage : Page
             _listeningControllerField.Text = ControlsKeybindsSettingsEditor.FormatControllerBinding(binding);
         }
 
-        _controllerListenApply = null;
+        _controllerListenToken = null;
         _listeningControllerField = null;
         _controllerTimer.Stop();
         ResumeGameSessionInputIfIdle();
@@ -1319,7 +1319,7 @@ public sealed class SetupWizardPage : Page
 
         if (!exceptControllerShortcut)
         {
-            _controllerListenApply = null;
+            _controllerListenToken = null;
             _listeningControllerField = null;
         }
 
@@ -1337,7 +1337,7 @@ public sealed class SetupWizardPage : Page
     private void ResumeGameSessionInputIfIdle()
     {
         if (_dpadListeningDirection is null &&
-            _controllerListenApply is null &&
+            _controllerListenToken is null &&
             _listeningField is null)
         {
             _coordinator.SetControlsBindingListenActive(false);

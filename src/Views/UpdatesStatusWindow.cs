@@ -11,18 +11,18 @@ public sealed class UpdatesStatusWindow : AppWindowBase
         page.RequestClose += (_, _) => Close();
 
         var checkResult = request?.CheckResult;
-        var isPreview = checkResult is not null && checkResult.IsReachable;
-        var isBetaChannel = isPreview &&
+        var isUpToDate = checkResult is not null && checkResult.IsReachable;
+        var isBetaChannel = isUpToDate &&
             (request?.PreviewTreatAsBetaChannel ?? string.Equals(
                 coordinator.AppUpdateService.ResolveUpdateChannel(),
                 "beta",
                 System.StringComparison.OrdinalIgnoreCase));
-        var initialClientWidth = isPreview
+        var initialClientWidth = isUpToDate
             ? isBetaChannel
                 ? 500
                 : 400
             : 540;
-        var minWidth = isPreview
+        var minWidth = isUpToDate
             ? isBetaChannel
                 ? 440
                 : 360

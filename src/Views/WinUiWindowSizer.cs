@@ -23,7 +23,7 @@ internal static class WinUiWindowSizer
 
     /// <summary>
     /// Makes the window as high as the page content
-    /// (for example for pages with WindowSizingOptions.UseContentMeasure = true).
+    /// (for example for pages with WinUiAutoFitOptions.UseContentMeasure = true).
     /// </summary>
     public static void RequestHeightRefit(Page page)
     {
@@ -339,10 +339,10 @@ internal static class WinUiWindowSizer
                 }
 
                 var currentRasterization = page.XamlRoot.RasterizationScale;
-                var currentClientSize0 = window.GetClientSize();
-                var width = !currentClientSize0.HasValue
+                var currentClientSize = window.GetClientSize();
+                var width = !currentClientSize.HasValue
                     ? Math.Clamp(options.GetInitialClientWidth(), options.MinWidth, options.MaxWidth)
-                    : (int)Math.Round(currentClientSize0.Value.Width / currentRasterization);
+                    : (int)Math.Round(currentClientSize.Value.Width / currentRasterization);
                 width = Math.Clamp(width, options.MinWidth, options.MaxWidth);
                 if (!options.LockContentWidth && scrollHost.ViewportWidth > 0)
                 {
