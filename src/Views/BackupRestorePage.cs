@@ -305,9 +305,7 @@ public sealed class BackupRestorePage : Page
     /// </summary>
     private async Task RestoreSelectedAsync()
     {
-        object? selected = _backupList.SelectedItem;
-
-        if (selected is not BackupListItem item ||
+        if (_backupList.SelectedItem is not BackupListItem item ||
             !File.Exists(item.FullPath))
         {
             await WinUiPageHelper.ShowMessageAsync(

@@ -140,7 +140,7 @@ internal sealed class CqcSegmentedTabs : Grid
 
         UIElement selected = _tabs[_selectedIndex].Content;
         selected.Visibility = Visibility.Visible;
-        if (selected is FrameworkElement { } frameworkElement)
+        if (selected is FrameworkElement frameworkElement)
         {
             frameworkElement.InvalidateMeasure();
             frameworkElement.InvalidateArrange();

@@ -709,11 +709,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
 
             BeginPresetReorderDrag();
 
-            var host = _presetListHost;
-            if (host is not null)
-            {
-                host.CapturePointer(e.Pointer);
-            }
+            _presetListHost?.CapturePointer(e.Pointer);
         }
 
         if (_isPresetReordering)
@@ -2202,7 +2198,7 @@ public sealed class QuickChatEditorPage : Page, IConfirmClosePage
     }
 
     private static bool IsProtectedPresetName(string? name) =>
-        string.Equals(name, "Default RL Chats", StringComparison.OrdinalIgnoreCase) ||
+        string.Equals(name, QuickChatPresetService.DefaultPresetName, StringComparison.OrdinalIgnoreCase) ||
         string.Equals(name, "Built-in Defaults", StringComparison.OrdinalIgnoreCase);
 
     private sealed class ChatGridRow

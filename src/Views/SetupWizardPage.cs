@@ -547,7 +547,7 @@ public sealed class SetupWizardPage : Page
             }
 
             var controllerCard = WrapSettingsCard(CreateCompactBindRowsPanel(
-                CqcDpadVisuals.DirectionKeys.Select(dir => (UIElement)BuildControllerDpadRow(dir, compactVerticalSpacing: true)).ToArray()));
+                CqcDpadVisuals.DirectionKeys.Select(dir => BuildControllerDpadRow(dir, compactVerticalSpacing: true)).ToArray()));
             controllerCard.Margin = new Thickness(0, 4, 0, 0);
             content.Add(controllerCard);
         }
@@ -560,7 +560,7 @@ public sealed class SetupWizardPage : Page
             }
 
             var keyboardCard = WrapSettingsCard(CreateCompactBindRowsPanel(
-                CqcDpadVisuals.DirectionKeys.Select(dir => (UIElement)BuildKeyboardBindRow(
+                CqcDpadVisuals.DirectionKeys.Select(dir => BuildKeyboardBindRow(
                     $"{dir} key",
                     GetDpadKeyboardGetter(dir),
                     GetDpadKeyboardSetter(dir),

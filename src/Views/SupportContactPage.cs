@@ -287,7 +287,7 @@ public sealed class SupportContactPage : Page
             if (!result.Ok)
             {
                 var message = !string.IsNullOrWhiteSpace(result.ErrorMessage)
-                    ? result.ErrorMessage!
+                    ? result.ErrorMessage
                     : SupportApiClient.GetUserErrorMessage(result.Error);
                 SetStatus(message, isError: true);
                 return;

@@ -43,8 +43,7 @@ public sealed class UpdatesStatusPage : Page
         else
         {
             titleText = "Custom Quick Chats is up to date!";
-            var previewTreatAsBeta = request?.PreviewTreatAsBetaChannel;
-            treatAsBeta = previewTreatAsBeta ?? string.Equals(
+            treatAsBeta = request?.PreviewTreatAsBetaChannel ?? string.Equals(
                 _updateService.ResolveUpdateChannel(),
                 "beta",
                 StringComparison.OrdinalIgnoreCase);
