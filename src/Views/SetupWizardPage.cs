@@ -103,7 +103,7 @@ public sealed class SetupWizardPage : Page
             _inputMode = preferredMode;
         }
 
-        var openedFromHelpMenu = request?.FirstRunMode == true;
+        var isFirstRun = request?.FirstRunMode == true;
         var previewMode = request?.PreviewMode == true;
 
         _controllerTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
@@ -123,7 +123,7 @@ public sealed class SetupWizardPage : Page
             "This guided setup walks you through the setup process one step at a time.");
 
         var header = WinUiPageHelper.BuildPageHeader(
-            WinUiPageHelper.Title(openedFromHelpMenu || previewMode ? "Welcome — Setup Wizard" : "Setup Wizard"),
+            WinUiPageHelper.Title(isFirstRun || previewMode ? "Welcome — Setup Wizard" : "Setup Wizard"),
             _headerSubtitle);
         header.HorizontalAlignment = HorizontalAlignment.Stretch;
 
