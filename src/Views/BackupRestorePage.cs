@@ -268,13 +268,11 @@ public sealed class BackupRestorePage : Page
 
         SetDetailsPanelExpanded(true);
 
-        FileInfo info = new(item.FullPath);
-
         _detailsBlock.Text =
-            $"File: {info.Name}{Environment.NewLine}" +
+            $"File: {item.Name}{Environment.NewLine}" +
             $"Modified: {item.Modified}{Environment.NewLine}" +
             $"Size: {item.Size}{Environment.NewLine}{Environment.NewLine}" +
-            $"Path:{Environment.NewLine}{info.FullName}";
+            $"Path:{Environment.NewLine}{item.FullPath}";
 
         ScheduleHeightRefit();
     }
